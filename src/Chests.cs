@@ -131,7 +131,7 @@ namespace FireKeeper
         private static readonly List<ItemDrop.ItemData> TempItems = new List<ItemDrop.ItemData>();
 
         /// Retire jusqu'au nombre demandé, en respectant la réserve de graines si besoin .
-        internal static int Take(List<long> ids, string prefab, int amount, bool seedReserve)
+        internal static int Take(List<long> ids, string prefab, int amount, bool seedReserve = false)
         {
             if (amount <= 0) return 0;
             if (seedReserve)

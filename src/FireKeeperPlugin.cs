@@ -179,8 +179,8 @@ namespace FireKeeper
         {
             LinkController.Shutdown();
             Connections.Clear();
-            // UnpatchSelf removes only the patches made under this plugin's Harmony id.
-            if (_harmony != null) _harmony.UnpatchSelf();
+            // UnpatchAll with this plugin's Harmony id removes only the patches made under it.
+            if (_harmony != null) _harmony.UnpatchAll(PluginGuid);
         }
     }
 }

@@ -277,7 +277,7 @@ namespace FireKeeper
             if (machine == null || !machine.IsValid) return;
             if (!CanEdit(machine)) { Message(Lang.Get("link_denied")); return; }
 
-            machine.ReadLinks(resetOnMissing: false);
+            machine.ReadLinks(force: false);
 
             Session = machine;
             SessionInputs.Clear();

@@ -1003,4 +1003,6 @@ namespace FireKeeper
     }
 
     internal enum MachineStatus { Unloaded, Off, OutputFull, Running, Waiting, NoLinks }
+
+    internal enum MachineKind { Smelter, Kiln, BlastFurnace, EitrRefinery, FrigidKiln, Windmill, SpinningWheel, Oven, Other }
 }

@@ -457,7 +457,7 @@ namespace FireKeeper
             Sprite icon = MenuHost.ItemIcon(cat);
             // Slots are drawn idle when the status is not Normal or the current product gets no
             // bonus.
-            bool idle = m.ReadStatus() != MachineStatus.Normal || m.CurrentIsNoBonus;
+            bool idle = m.ReadStatus() != MachineStatus.Running || m.CurrentIsNoBonus;
 
             // Live catalysts are capped at the slot count, so 6 active with 4 slots shows the
             // multiplier for 4, formatted like ×1.5 or ×2.

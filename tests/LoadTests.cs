@@ -1,0 +1,52 @@
+using System.IO;
+using System.Linq;
+using HarmonyLib;
+using StandIns;
+using UnityEngine;
+using Xunit;
+
+namespace FireKeeper.Tests
+{
+    public class LoadTests
+    {
+        [Fact]
+        public void J1_LoadWritesSettingsAndLanguagesAndAppliesEveryPatch()
+        {
+            Game.NewWorld();
+            var cfg = File.ReadAllText(Path.Combine(Game.ConfigPath, "zenbedor.valheim.firekeeper.cfg"));
+            foreach (var def in Game.Plugin.Config.Keys) Assert.Contains("\n" + def.Key + " = ", cfg);
+            Assert.Contains("[Server - Capacity]", cfg);
+            Assert.True(File.Exists(Path.Combine(Game.ConfigPath, "FireKeeper", "Languages", "English.txt")));
+            Assert.True(File.Exists(Path.Combine(Game.ConfigPath, "FireKeeper", "Languages", "French.txt")));
+            Assert.Contains("FireKeeper 1.0.0 chargé.", Game.Log);
+            Assert.DoesNotContain("Échec du patch", Game.Log);
+            var patchClasses = typeof(FireKeeperPlugin).Assembly.GetTypes().Count(t => t.IsDefined(typeof(HarmonyPatch), false));
+            var owned = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo).Count(p => p.Owners.Contains(FireKeeperPlugin.PluginGuid));
+            Assert.True(owned >= patchClasses, owned + " patched methods for " + patchClasses + " classes");
+        }
+    }
+
+    [Collection("Zz unload, last")]
+    public class UnloadTests
+    {
+        [Fact]
+        public void J1_OnDestroyEndsLinkingAndRemovesPatches()
+        {
+            Game.NewWorld();
+            var smelter = Game.Place<Machine>("smelter", 0f, 5f);
+            World.Player.EquipItem(World.Give("FireKeeper_RedHammer", 1));
+            LinkController.StartSession(smelter);
+            LinkController.SessionInputs.Add(Game.Place<ChestTracker>("piece_chest_wood", 2f, 5f).Id);
+            Engine.Frame(0.1f);
+            Assert.False(World.Player.StartAttack(null, false));
+            Assert.NotEmpty(Object.FindObjectsOfType<LineRenderer>());
+
+            Object.Destroy(Game.Plugin.gameObject);
+
+            Assert.Null(LinkController.Session);
+            Assert.Empty(Object.FindObjectsOfType<LineRenderer>());
+            Assert.True(World.Player.StartAttack(null, false));
+            Assert.DoesNotContain(Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo), p => p.Owners.Contains(FireKeeperPlugin.PluginGuid));
+        }
+    }
+}
