@@ -55,7 +55,10 @@ public class ItemDrop : MonoBehaviour
     }
 
     /// <summary>A newly made drop writes its item to its network data.</summary>
-    public static void OnCreateNew(ItemDrop item) => item.SetStack(item.m_itemData.m_stack);
+    public static void OnCreateNew(ItemDrop item)
+    {
+        if (item.m_nview != null && item.m_nview.GetZDO() != null) item.m_nview.GetZDO().Set(ZDOVars.s_stack, item.m_itemData.m_stack);
+    }
 
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
