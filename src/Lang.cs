@@ -28,7 +28,8 @@ internal static class Lang
     private static string _currentLanguage;
 
     /// <summary>Incremented on each reload: lets cached texts know they must refresh.</summary>
-    internal static int Version { get; private set; }
+    internal static int Version { get { CheckLanguage(); return _version; } }
+    private static int _version;
     /// <summary>
     /// Resolves to a Languages folder inside a FireKeeper folder under the BepInEx config path.
     /// </summary>
@@ -52,6 +53,17 @@ internal static class Lang
 
     internal static string Get(string key)
     {
+        CheckLanguage();
+        // Get("unknown_key") with no entry anywhere returns "unknown_key" itself, so a missing
+        // text shows its key instead of failing.
+        return _current.TryGetValue(key, out var value) ? value
+             : English.TryGetValue(key, out value) ? value
+             : key;
+    }
+
+    /// <summary>Reloads the table when the game's language changed, before any text or Version is read.</summary>
+    private static void CheckLanguage()
+    {
         // Before the game's localization exists, English is assumed.
         var current = Localization.instance is not null ? Localization.instance.GetSelectedLanguage() : "English";
         // Switching from English to French makes the next Get load the French table, raise Version
@@ -60,14 +72,9 @@ internal static class Lang
         {
             _current = Load(current);
             _currentLanguage = current;
-            Version++;
+            _version++;
             MenuHost.ClearCaches();
         }
-        // Get("unknown_key") with no entry anywhere returns "unknown_key" itself, so a missing
-        // text shows its key instead of failing.
-        return _current.TryGetValue(key, out var value) ? value
-             : English.TryGetValue(key, out value) ? value
-             : key;
     }
 
     internal static string Format(string key, params object[] args)

@@ -57,5 +57,41 @@ namespace FireKeeper.Tests
             chest.GetComponent<Container>().GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
         internal static List<string> Messages => MessageHud.instance.m_shown.Select(m => m.text).ToList();
+
+        internal static void HoldHammer() => World.Player.EquipItem(World.Give("FireKeeper_RedHammer", 1));
+
+        /// <summary>Aims at the piece and presses Attack for one frame.</summary>
+        internal static void Click(Component target)
+        {
+            World.AimAt(target);
+            ZInput.Press("Attack");
+            Engine.Frame(0.02f);
+        }
+
+        internal static GameObject Find(string name) =>
+            World.Canvas.GetComponentsInChildren<Transform>().Select(t => t.gameObject).First(go => go.name == name);
+
+        internal static void Press(string button) => UnityEngine.EventSystems.EventSystem.Click(Find(button));
+
+        /// <summary>Links the machine with the hammer, as a player does: menu, Link chests, clicks.</summary>
+        internal static void Link(Component machine, Component[] inputs, Component[] outputs)
+        {
+            Click(machine);
+            Engine.Frame(0.02f);
+            Press("Link");
+            Engine.Frame(0.02f);
+            foreach (var chest in inputs) Click(chest);
+            Click(machine);
+            foreach (var chest in outputs) Click(chest);
+            Click(machine);
+        }
+
+        internal static void ReloadTexts(string language = "English")
+        {
+            Localization.instance.SetLanguage("-");
+            Lang.Get("reset");
+            Localization.instance.SetLanguage(language);
+            Lang.Get("reset");
+        }
     }
 }
