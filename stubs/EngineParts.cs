@@ -103,7 +103,7 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        private Material[] _materials = new Material[0];
+        [SerializeField] private Material[] _materials = new Material[0];
         private readonly Dictionary<int, Color> _block = new Dictionary<int, Color>();
         public bool enabled = true, receiveShadows = true;
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
