@@ -69,7 +69,8 @@ namespace FireKeeper.Tests
         }
 
         internal static GameObject Find(string name) =>
-            World.Canvas.GetComponentsInChildren<Transform>().Select(t => t.gameObject).First(go => go.name == name);
+            World.Canvas.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).Where(go => go.name == name)
+                .OrderBy(go => go.activeInHierarchy ? 0 : 1).First();
 
         internal static void Press(string button) => UnityEngine.EventSystems.EventSystem.Click(Find(button));
 
