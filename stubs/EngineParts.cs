@@ -259,6 +259,14 @@ namespace UnityEngine
         public void Play() => playCount++;
     }
 
+    /// <summary>The keyboard: a pressed key is down during the next frame.</summary>
+    public static class Input
+    {
+        private static readonly Dictionary<KeyCode, int> Keys = new Dictionary<KeyCode, int>();
+        public static void Press(KeyCode key) => Keys[key] = Time.frameCount + 1;
+        public static bool GetKeyDown(KeyCode key) => Keys.TryGetValue(key, out var f) && f == Time.frameCount;
+    }
+
     public enum KeyCode
     {
         None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Delete = 127,

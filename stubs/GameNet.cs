@@ -188,11 +188,10 @@ public class ZRoutedRpc
 public class ZInput
 {
     private static readonly Dictionary<string, int> Buttons = new Dictionary<string, int>();
-    private static readonly Dictionary<KeyCode, int> Keys = new Dictionary<KeyCode, int>();
 
     /// <summary>The device: the button or key is down during the next frame.</summary>
     public static void Press(string button) => Buttons[button] = Time.frameCount + 1;
-    public static void Press(KeyCode key) => Keys[key] = Time.frameCount + 1;
+    public static void Press(KeyCode key) => Input.Press(key);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetButtonDown(string name) => Buttons.TryGetValue(name, out var f) && f == Time.frameCount;
@@ -200,7 +199,7 @@ public class ZInput
     public static bool GetButton(string name) => GetButtonDown(name);
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetButtonUp(string name) => Buttons.TryGetValue(name, out var f) && f + 1 == Time.frameCount;
-    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Keys.TryGetValue(key, out var f) && f == Time.frameCount;
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
 }
 
 public static class Utils

@@ -253,6 +253,12 @@ namespace TMPro
             if (UnityEngine.EventSystems.EventSystem.current != null) UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(gameObject);
         }
 
+        /// <summary>Enter ends the edit of a focused single-line field.</summary>
+        private void Update()
+        {
+            if (isFocused && Input.GetKeyDown(KeyCode.Return)) DeactivateInputField();
+        }
+
         /// <summary>Leaving the field ends the edit.</summary>
         public void DeactivateInputField()
         {

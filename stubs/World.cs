@@ -155,7 +155,7 @@ namespace StandIns
             shield.AddComponent<ShieldGenerator>().m_fuelItems.Add(items["BoneFragments"].GetComponent<ItemDrop>());
             pieces.Add(shield);
 
-            var chest = PieceOf("piece_chest_wood", "$piece_chestwood", new Vector3(1.2f, 1f, 0.8f), Mat("woodchest_wood", new Color(0.55f, 0.4f, 0.25f)), Mat("woodchest_metal", Color.gray));
+            var chest = PieceOf("piece_chest_wood", "$piece_chestwood", new Vector3(1.2f, 1f, 0.8f), Mat("chest_wood_planks", new Color(0.55f, 0.4f, 0.25f)), Mat("chest_iron_bands", Color.gray));
             chest.AddComponent<Container>().m_name = "$piece_chestwood";
             var metalChest = PieceOf("piece_chest_blackmetal", "$piece_chestblackmetal", new Vector3(1.2f, 1f, 0.8f), Mat("blackmetal_chest", new Color(0.2f, 0.2f, 0.22f)));
             var metalContainer = metalChest.AddComponent<Container>();

@@ -72,6 +72,9 @@ namespace FireKeeper.Tests
             World.Canvas.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).Where(go => go.name == name)
                 .OrderBy(go => go.activeInHierarchy ? 0 : 1).First();
 
+        internal static string Text(string name) => World.Canvas.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true)
+            .Where(t => t.name == name).OrderBy(t => t.gameObject.activeInHierarchy ? 0 : 1).First().text;
+
         internal static void Press(string button) => UnityEngine.EventSystems.EventSystem.Click(Find(button));
 
         /// <summary>Links the machine with the hammer, as a player does: menu, Link chests, clicks.</summary>

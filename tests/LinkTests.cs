@@ -9,8 +9,6 @@ namespace FireKeeper.Tests
 {
     public class LinkTests
     {
-        private static string Text(string name) => Game.Find(name).GetComponent<TextMeshProUGUI>().text;
-
         private static LineRenderer[] Lines => Object.FindObjectsOfType<LineRenderer>();
 
         [Fact]
@@ -28,20 +26,20 @@ namespace FireKeeper.Tests
             Game.Press("Link");
             Engine.Frame(0.02f);
             Assert.Same(machine, LinkController.Session);
-            Assert.Equal(machine.DisplayName, Text("Title"));
-            Assert.Equal(Lang.Get("link_step1"), Text("Step"));
-            Assert.Contains(Lang.Format("link_help_cancel", Lang.Get("key_backspace")), Text("Help"));
+            Assert.Equal(machine.DisplayName, Game.Text("Title"));
+            Assert.Equal(Lang.Get("link_step1"), Game.Text("Step"));
+            Assert.Contains(Lang.Format("link_help_cancel", Lang.Get("key_backspace")), Game.Text("Help"));
 
             Game.Click(input);
-            Assert.Contains("#1 " + input.DisplayName, Text("Inputs"));
+            Assert.Contains("#1 " + input.DisplayName, Game.Text("Inputs"));
             Engine.Frame(0.02f);
             Assert.Equal(new[] { Connections.InputColor }, Lines.Select(l => l.startColor));
             Game.Click(machine);
-            Assert.Equal(Lang.Get("link_step2"), Text("Step"));
+            Assert.Equal(Lang.Get("link_step2"), Game.Text("Step"));
             Game.Click(input);
             Assert.Equal(Lang.Get("link_same"), Game.Messages.Last());
             Game.Click(output);
-            Assert.Contains("#1 " + output.DisplayName, Text("Outputs"));
+            Assert.Contains("#1 " + output.DisplayName, Game.Text("Outputs"));
             Game.Click(machine);
 
             Assert.Null(LinkController.Session);

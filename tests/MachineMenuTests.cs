@@ -9,8 +9,6 @@ namespace FireKeeper.Tests
 {
     public class MachineMenuTests
     {
-        private static string Text(string name) => Game.Find(name).GetComponent<TextMeshProUGUI>().text;
-
         private static void Open(Machine m)
         {
             MenuHost.OpenMachine(m);
@@ -31,18 +29,18 @@ namespace FireKeeper.Tests
             Game.Click(m);
             Engine.Run(0.3f);
             Assert.Equal(0f, InventoryGui.instance.m_crafting.GetComponent<CanvasGroup>().alpha);
-            Assert.Equal(m.DisplayName, Text("Title"));
-            Assert.Equal(MenuHost.StatusText(MachineStatus.Running), Text("Status"));
-            Assert.Equal("Copper ore : 20 / 20", Text("Input"));
-            Assert.Equal("Copper ore : <color=#FFC061>10</color>\nCoal : <color=#FFC061>20</color>", Text("Available"));
-            Assert.Equal(Lang.Format("autonomy", MenuHost.Duration(30 * 30 - m.BakeTimer)), Text("Autonomy"));
-            Assert.StartsWith("<color=#5AFF73>\u2022</color> " + Lang.Get("links_inputs") + " : <color=#FFC061>1</color>", Text("Inputs"));
+            Assert.Equal(m.DisplayName, Game.Text("Title"));
+            Assert.Equal(MenuHost.StatusText(MachineStatus.Running), Game.Text("Status"));
+            Assert.Equal("Copper ore : 20 / 20", Game.Text("Input"));
+            Assert.Equal("Copper ore : <color=#FFC061>10</color>\nCoal : <color=#FFC061>20</color>", Game.Text("Available"));
+            Assert.Equal(Lang.Format("autonomy", MenuHost.Duration(30 * 30 - m.BakeTimer)), Game.Text("Autonomy"));
+            Assert.StartsWith("<color=#5AFF73>\u2022</color> " + Lang.Get("links_inputs") + " : <color=#FFC061>1</color>", Game.Text("Inputs"));
             Assert.False(Game.Find("SafeRow").activeSelf);
 
             EventSystem.Click(Game.Find("PowerSwitch"));
             Engine.Run(2f);
             Assert.Equal((MachineStatus.Off, 20), (m.ReadStatus(), m.QueueSize));
-            Assert.Equal(MenuHost.StatusText(MachineStatus.Off), Text("Status"));
+            Assert.Equal(MenuHost.StatusText(MachineStatus.Off), Game.Text("Status"));
             Assert.Equal(new[] { input.Id }, m.Inputs);
             EventSystem.Click(Game.Find("PowerSwitch"));
             Engine.Run(2f);
