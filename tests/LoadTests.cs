@@ -34,6 +34,15 @@ namespace FireKeeper.Tests
         {
             Game.NewWorld();
             var smelter = Game.Place<Machine>("smelter", 0f, 5f);
+            var doses = FireKeeperPlugin.DosesPerSecond;
+            FireKeeperPlugin.DosesPerSecond = null;
+            var input = Game.Place<ChestTracker>("piece_chest_wood", -2f, 5f);
+            Game.Fill(input, "CopperOre", 5);
+            smelter.Send("links", input.Id + "|");
+            var before = Game.Log.Length;
+            Engine.Run(3.5f);
+            FireKeeperPlugin.DosesPerSecond = doses;
+            Assert.Single(Game.Log.Substring(before).Split('\n'), l => l.StartsWith("[Error  :FireKeeper] Erreur FireKeeper (MachineManager)"));
             World.Player.EquipItem(World.Give("FireKeeper_RedHammer", 1));
             LinkController.StartSession(smelter);
             LinkController.SessionInputs.Add(Game.Place<ChestTracker>("piece_chest_wood", 2f, 5f).Id);
