@@ -23,6 +23,7 @@ input.GetComponent<Container>().GetInventory().AddItem(ObjectDB.instance.GetItem
 
 Engine.Run(seconds);
 System.Console.WriteLine("Marteau Rouge : " + (ObjectDB.instance.GetItemPrefab("FireKeeper_RedHammer") != null ? "dans l'ObjectDB" : "absent")
+    + (ObjectDB.instance.m_recipes.Exists(r => r.name == "Recipe_FireKeeper_RedHammer") ? " avec sa recette" : " sans recette")
     + ", " + (ZNetScene.instance.GetPrefab("FireKeeper_RedHammer") != null ? "dans la ZNetScene" : "absent de la ZNetScene"));
 System.Console.WriteLine("Fonderie : " + (smelter.GetComponent("Machine") != null ? "machine attachée" : "sans machine")
     + ", coffres suivis : " + (input.GetComponent("ChestTracker") != null));

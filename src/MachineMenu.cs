@@ -455,7 +455,7 @@ namespace FireKeeper
             // The hint names the machine's own catalyst.
             string cat = m.CatalystPrefab;
             Sprite icon = MenuHost.ItemIcon(cat);
-            // Slots are drawn idle when the status is not Normal or the current product gets no
+            // Slots are drawn idle when the status is not Running or the current product gets no
             // bonus.
             bool idle = m.ReadStatus() != MachineStatus.Running || m.CurrentIsNoBonus;
 

@@ -294,7 +294,6 @@ namespace UnityEngine
                 foreach (var routine in mb.Coroutines.ToList())
                     if (!routine.MoveNext()) mb.Coroutines.Remove(routine);
             }
-            UnityEngine.EventSystems.EventSystem.EndFrame();
         }
 
         /// <summary>Runs frames until the given game seconds have passed.</summary>

@@ -38,7 +38,6 @@ namespace UnityEngine.EventSystems
         public InputButton button;
         public Vector2 position, delta;
         public Camera pressEventCamera;
-        public PointerEventData(EventSystem eventSystem) { }
     }
 
     public interface IEventSystemHandler { }
@@ -65,27 +64,25 @@ namespace UnityEngine.EventSystems
         /// <summary>A click of the given button on the object: its click handlers, as a pointer would.</summary>
         public static void Click(GameObject target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
         {
-            var data = new PointerEventData(current) { button = button };
+            var data = new PointerEventData { button = button };
             foreach (var h in target.GetComponents<IPointerClickHandler>()) h.OnPointerClick(data);
         }
 
         public static void Drop(GameObject target)
         {
-            var data = new PointerEventData(current);
+            var data = new PointerEventData();
             foreach (var h in target.GetComponents<IDropHandler>()) h.OnDrop(data);
         }
 
         /// <summary>A left-button drag of the object from one screen point to another.</summary>
         public static void Drag(GameObject target, Vector2 from, Vector2 to)
         {
-            var data = new PointerEventData(current) { position = from };
+            var data = new PointerEventData { position = from };
             foreach (var h in target.GetComponents<IBeginDragHandler>()) h.OnBeginDrag(data);
             data.delta = to - from; data.position = to;
             foreach (var h in target.GetComponents<IDragHandler>()) h.OnDrag(data);
             foreach (var h in target.GetComponents<IEndDragHandler>()) h.OnEndDrag(data);
         }
-
-        internal static void EndFrame() { }
     }
 }
 
