@@ -51,7 +51,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
     }
 }
 
@@ -120,11 +119,6 @@ namespace BepInEx.Configuration
         }
 
         public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue, SettingType);
-        public void SetSerializedValue(string value)
-        {
-            try { BoxedValue = TomlTypeConverter.ConvertToValue(value, SettingType); }
-            catch (Exception) { }
-        }
 
         protected object ClampValue(object value) => Description?.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
     }

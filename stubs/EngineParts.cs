@@ -126,7 +126,6 @@ namespace UnityEngine
         public Color startColor = Color.white, endColor = Color.white;
         public int positionCount { get => _points.Length; set => Array.Resize(ref _points, value); }
         public void SetPosition(int index, Vector3 position) => _points[index] = position;
-        public Vector3 GetPosition(int index) => _points[index];
     }
 
     public sealed class Shader : Object
@@ -155,7 +154,6 @@ namespace UnityEngine
         public Color GetColor(int id) => _colors.TryGetValue(id, out var c) ? c : default;
         public void SetColor(int id, Color value) => _colors[id] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        internal void RemoveColor(string name) => _colors.Remove(Shader.PropertyToID(name));
     }
 
     public sealed class MaterialPropertyBlock
