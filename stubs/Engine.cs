@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 
 namespace UnityEngine
 {
@@ -86,6 +87,9 @@ namespace UnityEngine
         public Transform transform => (Transform)Components[0];
         public bool activeSelf => _active;
         public bool activeInHierarchy => !Destroyed && _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+
+        /// <summary>Sets the flag without waking anything, as a clone takes its original's state.</summary>
+        internal void SetActiveSilently(bool value) => _active = value;
 
         public void SetActive(bool value)
         {
@@ -259,7 +263,7 @@ namespace UnityEngine
             }
             if (method == null) return;
             try { method.Invoke(mb, null); }
-            catch (TargetInvocationException e) { throw e.InnerException ?? e; }
+            catch (TargetInvocationException e) when (e.InnerException != null) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
         }
 
         internal static void Wake(Component c)
@@ -388,14 +392,6 @@ namespace UnityEngine
                 return copy;
             }
             return value;
-        }
-    }
-
-    internal static class GameObjectExtensions
-    {
-        internal static void SetActiveSilently(this GameObject go, bool value)
-        {
-            typeof(GameObject).GetField("_active", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(go, value);
         }
     }
 

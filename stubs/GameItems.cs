@@ -70,9 +70,6 @@ public class ItemDrop : MonoBehaviour
         OnCreateNew(drop);
         return drop;
     }
-
-    /// <summary>Every item lying in the world.</summary>
-    public static List<ItemDrop> InWorld() => FindObjectsOfType<ItemDrop>().ToList();
 }
 
 public class Inventory

@@ -75,6 +75,16 @@ public abstract class TickingPiece : MonoBehaviour
 
     protected abstract void Tick();
 
+    /// <summary>Finds the network view and, when it has data, hooks the piece's destruction; false without data.</summary>
+    protected bool Hook(Action onDestroyed)
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview == null || m_nview.GetZDO() == null) return false;
+        var wnt = GetComponent<WearNTear>();
+        if (wnt != null) wnt.m_onDestroyed += onDestroyed;
+        return true;
+    }
+
     private void Update()
     {
         m_tickTimer += Time.deltaTime;
@@ -113,10 +123,7 @@ public class Smelter : TickingPiece
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
-        if (m_nview == null || m_nview.GetZDO() == null) return;
-        var wnt = GetComponent<WearNTear>();
-        if (wnt != null) wnt.m_onDestroyed += OnDestroyed;
+        if (!Hook(OnDestroyed)) return;
         if (m_addOreSwitch != null) { m_addOreSwitch.m_onUse = OnAddOre; m_addOreSwitch.m_onHover = OnHoverAddOre; }
         if (m_addWoodSwitch != null) { m_addWoodSwitch.m_onUse = OnAddFuel; m_addWoodSwitch.m_onHover = OnHoverAddFuel; }
         if (m_emptyOreSwitch != null) m_emptyOreSwitch.m_onHover = OnHoverEmptyOre;
@@ -280,10 +287,7 @@ public class CookingStation : TickingPiece
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
-        if (m_nview == null || m_nview.GetZDO() == null) return;
-        var wnt = GetComponent<WearNTear>();
-        if (wnt != null) wnt.m_onDestroyed += OnDestroyed;
+        if (!Hook(OnDestroyed)) return;
         m_nview.Register<int, string>("RPC_SetSlotVisual", RPC_SetSlotVisual);
     }
 

@@ -125,10 +125,10 @@ namespace FireKeeper.Tests
 
             m.GetComponent<WearNTear>().Remove();
 
-            var drops = ItemDrop.InWorld().GroupBy(d => d.m_itemData.m_dropPrefab.name).ToDictionary(g => g.Key, g => g.Sum(d => d.m_itemData.m_stack));
+            var drops = Game.Dropped.GroupBy(d => d.m_itemData.m_dropPrefab.name).ToDictionary(g => g.Key, g => g.Sum(d => d.m_itemData.m_stack));
             Assert.Equal(3, drops["Copper"]);
             Assert.Equal(2, drops["SurtlingCore"]);
-            Assert.All(ItemDrop.InWorld(), d => Assert.True(Vector3.Distance(d.transform.position, at) < 2f));
+            Assert.All(Game.Dropped, d => Assert.True(Vector3.Distance(d.transform.position, at) < 2f));
             Assert.Equal((string.Empty, -1), (input.CustomName, output.ColorIndex));
         }
     }

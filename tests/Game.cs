@@ -56,6 +56,9 @@ namespace FireKeeper.Tests
         internal static int Count(Component chest, string prefab) =>
             chest.GetComponent<Container>().GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
+        /// <summary>Every item lying in the world.</summary>
+        internal static ItemDrop[] Dropped => UnityEngine.Object.FindObjectsOfType<ItemDrop>();
+
         internal static List<string> Messages => MessageHud.instance.m_shown.Select(m => m.text).ToList();
 
         internal static void HoldHammer() => World.Player.EquipItem(World.Give("FireKeeper_RedHammer", 1));

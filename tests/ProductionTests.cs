@@ -32,7 +32,7 @@ namespace FireKeeper.Tests
             Assert.Equal(5, Game.Count(output, "Copper"));
             Assert.Equal(15, Game.Count(input, "Coal"));
             Assert.Equal(5L, smelter.Made);
-            Assert.Empty(ItemDrop.InWorld());
+            Assert.Empty(Game.Dropped);
         }
 
         [Fact]
@@ -135,7 +135,7 @@ namespace FireKeeper.Tests
             var coal = World.Give("Coal", 3);
             for (int i = 0; i < 3; i++) { smelter.OnAddOre(null, World.Player, ore); smelter.OnAddFuel(null, World.Player, coal); }
             Engine.Run(100f, 0.5f);
-            Assert.Equal(new[] { 3 }, ItemDrop.InWorld().Select(d => d.m_itemData.m_stack));
+            Assert.Equal(new[] { 3 }, Game.Dropped.Select(d => d.m_itemData.m_stack));
             Assert.Equal(3L, smelter.GetComponent<Machine>().Made);
         }
 

@@ -99,7 +99,7 @@ namespace FireKeeper.Tests
             Assert.Equal(3, World.Player.GetInventory().CountItems("$item_surtlingcore"));
             World.Give("Stone", 50 * 31);
             ZRoutedRpc.instance.Deliver(Server, "FireKeeper_Refund", "SurtlingCore", 30);
-            Assert.Equal(30, ItemDrop.InWorld().Where(d => d.m_itemData.m_shared.m_name == "$item_surtlingcore").Sum(d => d.m_itemData.m_stack));
+            Assert.Equal(30, Game.Dropped.Where(d => d.m_itemData.m_shared.m_name == "$item_surtlingcore").Sum(d => d.m_itemData.m_stack));
         }
     }
 }
