@@ -10,14 +10,22 @@ using UnityEngine.UI;
 
 namespace FireKeeper
 {
+    /// <summary>The palette and the factories every window is built from.</summary>
     internal static class UiKit
     {
+        /// <summary>The warm gold of titles and highlights.</summary>
         internal static readonly Color Gold = new Color32(0xFF, 0xC0, 0x61, 0xFF);
+        /// <summary>The dimmer gold of outlines.</summary>
         internal static readonly Color GoldDim = new Color32(0xB8, 0x8A, 0x45, 0xFF);
+        /// <summary>The colour of plain texts.</summary>
         internal static readonly Color TextColor = new Color32(0xEE, 0xE6, 0xD8, 0xFF);
+        /// <summary>The colour of placeholders and secondary texts.</summary>
         internal static readonly Color TextDim = new Color32(0xA8, 0x9F, 0x8F, 0xFF);
+        /// <summary>The tint of a slot at rest.</summary>
         internal static readonly Color SlotTint = new Color(1f, 1f, 1f, 0.9f);
+        /// <summary>The tint of a slot under the pointer.</summary>
         internal static readonly Color SlotHover = new Color(1f, 0.85f, 0.45f, 1f);
+        /// <summary>The dark fill of panels, buttons and fields.</summary>
         internal static readonly Color DarkFill = new Color(0.08f, 0.06f, 0.04f, 0.92f);
 
         /// <summary>The font of the game's own inventory texts, or null when there is none.</summary>
@@ -25,14 +33,15 @@ namespace FireKeeper
         {
             get
             {
-                var text = InventoryGui.instance != null ? InventoryGui.instance.GetComponentInChildren<TextMeshProUGUI>(true) : null;
+                TextMeshProUGUI text = InventoryGui.instance != null ? InventoryGui.instance.GetComponentInChildren<TextMeshProUGUI>(true) : null;
                 return text != null ? text.font : null;
             }
         }
 
+        /// <summary>Builds an empty rect at pos (from the parent's top-left, y downward) and returns it.</summary>
         internal static RectTransform NewRect(string name, Transform parent, Vector2 pos, Vector2 size)
         {
-            var rt = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+            RectTransform rt = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
             rt.SetParent(parent, false);
             rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0f, 1f);
             rt.anchoredPosition = new Vector2(pos.x, -pos.y);
@@ -40,23 +49,28 @@ namespace FireKeeper
             return rt;
         }
 
+        /// <summary>Builds a flat-coloured image at pos (from the parent's top-left, y downward) that takes no clicks,
+        /// and returns it.</summary>
         internal static Image NewImage(string name, Transform parent, Vector2 pos, Vector2 size, Color color)
         {
-            var img = NewRect(name, parent, pos, size).gameObject.AddComponent<Image>();
+            Image img = NewRect(name, parent, pos, size).gameObject.AddComponent<Image>();
             img.color = color;
             img.raycastTarget = false;
             return img;
         }
 
+        /// <summary>Builds a coloured frame at pos (from the parent's top-left, y downward) and returns its rect.</summary>
         internal static RectTransform NewFrame(string name, Transform parent, Vector2 pos, Vector2 size, Color color)
         {
             return NewImage(name, parent, pos, size, color).rectTransform;
         }
 
+        /// <summary>Builds a text at pos (from the parent's top-left, y downward) that takes no clicks, in the given font
+        /// when one is given, and returns it.</summary>
         internal static TextMeshProUGUI NewText(string name, Transform parent, Vector2 pos, Vector2 size, string text, float fontSize,
             Color color, TextAlignmentOptions alignment = TextAlignmentOptions.Center, bool wrap = false, TMP_FontAsset font = null)
         {
-            var t = NewRect(name, parent, pos, size).gameObject.AddComponent<TextMeshProUGUI>();
+            TextMeshProUGUI t = NewRect(name, parent, pos, size).gameObject.AddComponent<TextMeshProUGUI>();
             t.text = text;
             t.fontSize = fontSize;
             t.color = color;
@@ -67,23 +81,27 @@ namespace FireKeeper
             return t;
         }
 
+        /// <summary>Builds a dark, gold-outlined button with a centred label at pos (from the parent's top-left,
+        /// y downward) and returns it.</summary>
         internal static Button NewButton(string name, Transform parent, Vector2 pos, Vector2 size, string label, float fontSize)
         {
-            var img = NewImage(name, parent, pos, size, DarkFill);
+            Image img = NewImage(name, parent, pos, size, DarkFill);
             img.raycastTarget = true;
-            var b = img.gameObject.AddComponent<Button>();
+            Button b = img.gameObject.AddComponent<Button>();
             b.targetGraphic = img;
             NewText("Label", img.transform, Vector2.zero, size, label, fontSize, TextColor);
             NewOutline(img.transform, size, GoldDim, 1f);
             return b;
         }
 
+        /// <summary>Builds a dark, gold-outlined input field with its placeholder and text at pos (from the parent's
+        /// top-left, y downward) and returns it.</summary>
         internal static TMP_InputField NewInputField(string name, Transform parent, Vector2 pos, Vector2 size, string placeholder,
             TMP_InputField.ContentType contentType, float fontSize)
         {
-            var img = NewImage(name, parent, pos, size, DarkFill);
+            Image img = NewImage(name, parent, pos, size, DarkFill);
             img.raycastTarget = true;
-            var field = img.gameObject.AddComponent<TMP_InputField>();
+            TMP_InputField field = img.gameObject.AddComponent<TMP_InputField>();
             field.textViewport = NewRect("Viewport", img.transform, new Vector2(10f, 0f), new Vector2(size.x - 20f, size.y));
             field.placeholder = NewText("Placeholder", field.textViewport, Vector2.zero, field.textViewport.sizeDelta, placeholder,
                 fontSize, TextDim, TextAlignmentOptions.MidlineLeft);
@@ -94,10 +112,11 @@ namespace FireKeeper
             return field;
         }
 
-        /// <summary>Four bars of the given thickness along the inside of a size-wide frame.</summary>
+        /// <summary>Builds four bars of the given thickness along the inside of a size-wide frame and returns their
+        /// root.</summary>
         internal static GameObject NewOutline(Transform parent, Vector2 size, Color color, float thickness)
         {
-            var root = NewRect("Outline", parent, Vector2.zero, size);
+            RectTransform root = NewRect("Outline", parent, Vector2.zero, size);
             NewImage("Top", root, Vector2.zero, new Vector2(size.x, thickness), color);
             NewImage("Bottom", root, new Vector2(0f, size.y - thickness), new Vector2(size.x, thickness), color);
             NewImage("Left", root, Vector2.zero, new Vector2(thickness, size.y), color);
@@ -105,12 +124,14 @@ namespace FireKeeper
             return root.gameObject;
         }
 
+        /// <summary>Builds a rounded bottom-to-top scrollbar with its handle at pos (from the parent's top-left,
+        /// y downward) and returns it.</summary>
         internal static Scrollbar NewScrollbar(Transform parent, Vector2 pos, Vector2 size)
         {
-            var track = UiControls.NewRounded("Scrollbar", parent, pos, size, UiControls.TrackOff);
+            Image track = UiControls.NewRounded("Scrollbar", parent, pos, size, UiControls.TrackOff);
             track.raycastTarget = true;
-            var handle = UiControls.NewRounded("Handle", track.transform, Vector2.zero, size, UiControls.Knob);
-            var bar = track.gameObject.AddComponent<Scrollbar>();
+            Image handle = UiControls.NewRounded("Handle", track.transform, Vector2.zero, size, UiControls.Knob);
+            Scrollbar bar = track.gameObject.AddComponent<Scrollbar>();
             bar.handleRect = handle.rectTransform;
             bar.targetGraphic = handle;
             bar.direction = Scrollbar.Direction.BottomToTop;
@@ -126,6 +147,7 @@ namespace FireKeeper
             rt.offsetMax = new Vector2(-right, -top);
         }
 
+        /// <summary>Gives the image the dark fill and, when the inventory has one, the sprite of its slots.</summary>
         internal static void StylePanel(Image image)
         {
             image.color = DarkFill;
@@ -140,8 +162,8 @@ namespace FireKeeper
         /// <summary>The sprite of the game's inventory slots, or null when the inventory has none.</summary>
         internal static void GetSlotStyle(out Sprite sprite, out Image.Type type)
         {
-            var grid = InventoryGui.instance != null ? InventoryGui.instance.m_playerGrid : null;
-            var element = grid != null && grid.m_elementPrefab != null ? grid.m_elementPrefab.GetComponent<Image>() : null;
+            InventoryGrid grid = InventoryGui.instance != null ? InventoryGui.instance.m_playerGrid : null;
+            Image element = grid != null && grid.m_elementPrefab != null ? grid.m_elementPrefab.GetComponent<Image>() : null;
             sprite = element != null ? element.sprite : null;
             type = element != null ? element.type : Image.Type.Simple;
         }
@@ -150,18 +172,18 @@ namespace FireKeeper
         internal static Sprite TintSprite(Sprite source, Color color, float strength)
         {
             if (source == null || source.texture == null) return source;
-            var r = source.rect;
-            var pixels = source.texture.GetPixels((int)r.x, (int)r.y, (int)r.width, (int)r.height);
+            Rect r = source.rect;
+            Color[] pixels = source.texture.GetPixels((int)r.x, (int)r.y, (int)r.width, (int)r.height);
             for (int i = 0; i < pixels.Length; i++)
             {
-                var p = pixels[i];
-                var tinted = new Color(p.r * color.r, p.g * color.g, p.b * color.b, p.a);
+                Color p = pixels[i];
+                Color tinted = new Color(p.r * color.r, p.g * color.g, p.b * color.b, p.a);
                 pixels[i] = Color.Lerp(p, tinted, strength);
             }
-            var tex = new Texture2D((int)r.width, (int)r.height, TextureFormat.RGBA32, false);
+            Texture2D tex = new Texture2D((int)r.width, (int)r.height, TextureFormat.RGBA32, false);
             tex.SetPixels(pixels);
             tex.Apply();
-            var sprite = Sprite.Create(tex, new Rect(0f, 0f, r.width, r.height), new Vector2(0.5f, 0.5f), source.pixelsPerUnit);
+            Sprite sprite = Sprite.Create(tex, new Rect(0f, 0f, r.width, r.height), new Vector2(0.5f, 0.5f), source.pixelsPerUnit);
             sprite.name = source.name + "_firekeeper";
             return sprite;
         }
@@ -169,7 +191,7 @@ namespace FireKeeper
         /// <summary>The interface's click sound, played by the inventory screen.</summary>
         internal static void PlayClick()
         {
-            var audio = InventoryGui.instance != null ? InventoryGui.instance.GetComponent<AudioSource>() : null;
+            AudioSource audio = InventoryGui.instance != null ? InventoryGui.instance.GetComponent<AudioSource>() : null;
             if (audio != null) audio.Play();
         }
     }
