@@ -69,8 +69,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
@@ -79,7 +77,7 @@ namespace BepInEx.Configuration
     {
         public T MinValue { get; }
         public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T)) { MinValue = minValue; MaxValue = maxValue; }
+        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
         public override object Clamp(object value)
         {
             if (MinValue.CompareTo(value) > 0) return MinValue;
@@ -100,8 +98,6 @@ namespace BepInEx.Configuration
 
     public sealed class SettingChangedEventArgs : EventArgs
     {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
     }
 
     public abstract class ConfigEntryBase
@@ -157,6 +153,7 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         private readonly Dictionary<ConfigDefinition, string> _saved = new Dictionary<ConfigDefinition, string>();
         private readonly BepInPlugin _owner;
+        private static readonly ManualLogSource LoaderLog = new ManualLogSource("BepInEx");
         public string ConfigFilePath { get; }
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
@@ -199,7 +196,7 @@ namespace BepInEx.Configuration
             if (_saved.TryGetValue(def, out var text))
             {
                 try { entry.Load((T)TomlTypeConverter.ConvertToValue(text, typeof(T))); }
-                catch (Exception) { }
+                catch (Exception e) { LoaderLog.LogWarning("Setting " + def + ": \"" + text + "\" does not convert (" + e.Message + "), the default is kept."); }
             }
             _entries[def] = entry;
             Save();
@@ -208,7 +205,7 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+            SettingChanged?.Invoke(this, new SettingChangedEventArgs());
             Save();
         }
 

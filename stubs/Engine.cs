@@ -43,8 +43,6 @@ namespace UnityEngine
             else target.Destroyed = true;
         }
 
-        public static void DestroyImmediate(Object target) => Destroy(target);
-
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, null, null, parent);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
@@ -162,13 +160,12 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool Awoken, Started;
-        internal readonly List<IEnumerator> Coroutines = new List<IEnumerator>();
 
-        public Coroutine StartCoroutine(IEnumerator routine) { Coroutines.Add(routine); return new Coroutine(); }
-        public void StopAllCoroutines() => Coroutines.Clear();
+        public void StopAllCoroutines()
+        {
+            // No stand-in starts a coroutine, so there is none to stop.
+        }
     }
-
-    public sealed class Coroutine { }
 
     public class Transform : Component, IEnumerable
     {
@@ -293,8 +290,6 @@ namespace UnityEngine
                 if (!mb.Started) { mb.Started = true; Send(mb, "Start"); }
                 if (mb.Destroyed) continue;
                 Send(mb, "Update");
-                foreach (var routine in mb.Coroutines.ToList())
-                    if (!routine.MoveNext()) mb.Coroutines.Remove(routine);
             }
         }
 

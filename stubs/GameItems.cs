@@ -218,7 +218,6 @@ public class Inventory
 
 public class PieceTable : MonoBehaviour
 {
-    public List<GameObject> m_pieces = new List<GameObject>();
 }
 
 public class Piece : MonoBehaviour
@@ -378,7 +377,6 @@ public class Player : Humanoid
 
 public class Vagon : MonoBehaviour
 {
-    public Container m_container;
 }
 
 public class Container : MonoBehaviour
@@ -463,9 +461,11 @@ public class PrivateArea : MonoBehaviour
 public class WearNTear : MonoBehaviour
 {
     public Action m_onDestroyed;
-    public float m_highlightUntil;
 
-    public void Highlight() => m_highlightUntil = Time.time + 0.2f;
+    public void Highlight()
+    {
+        // The glow is the renderer's, which is not stood in.
+    }
 
     /// <summary>The piece is taken down: its owners are told, then it goes.</summary>
     public void Remove()

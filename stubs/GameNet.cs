@@ -73,7 +73,6 @@ public class ZDO
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
 
-    public long GetOwner() => _owner;
     public bool HasOwner() => _owner != 0L;
     public bool IsOwner() => _owner == ZDOMan.GetSessionID();
     public void SetOwner(long uid) => _owner = uid;

@@ -15,7 +15,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> _listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke() { foreach (var l in _listeners.ToList()) l(); }
     }
 
@@ -23,7 +22,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke(T0 arg) { foreach (var l in _listeners.ToList()) l(arg); }
     }
 }
@@ -106,7 +104,7 @@ namespace UnityEngine.UI
 
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, disabledColor;
+        public Color highlightedColor, pressedColor;
     }
 
     public struct Navigation
@@ -248,12 +246,6 @@ namespace TMPro
         {
             isFocused = true;
             if (UnityEngine.EventSystems.EventSystem.current != null) UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(gameObject);
-        }
-
-        /// <summary>Enter ends the edit of a focused single-line field.</summary>
-        private void Update()
-        {
-            if (isFocused && Input.GetKeyDown(KeyCode.Return)) DeactivateInputField();
         }
 
         /// <summary>Leaving the field ends the edit.</summary>

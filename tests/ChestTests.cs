@@ -152,11 +152,13 @@ namespace FireKeeper.Tests
             var takeInput = AccessTools.MethodDelegate<System.Func<Player, bool>>(AccessTools.Method(typeof(Player), "TakeInput"));
             MenuHost.OpenChest(Game.Place<ChestTracker>("piece_chest_wood", -2.5f, 6f));
             Engine.Run(0.3f);
-            Game.Find("Name").GetComponent<TMP_InputField>().ActivateInputField();
+            var field = Game.Find("Name").GetComponent<TMP_InputField>();
+            field.ActivateInputField();
             ZInput.Press("Attack");
             Engine.Frame(0.02f);
             Assert.False(takeInput(World.Player));
             Assert.False(ZInput.GetButton("Attack") || ZInput.GetButtonDown("Attack"));
+            field.text = "Coffre";
             ZInput.Press(KeyCode.Return);
             Engine.Frame(0.02f);
             ZInput.Press("Attack");
