@@ -8,6 +8,8 @@ namespace FireKeeper.Tests
 {
     public class BoostTests
     {
+        private const long Server = 1L;
+
         private static Machine Linked(float x, out ChestTracker output)
         {
             var m = Game.Place<Machine>("smelter", x, 8f);
@@ -57,6 +59,8 @@ namespace FireKeeper.Tests
         {
             Game.NewWorld();
             var m = Linked(0f, out _);
+            var idle = Game.Place<Machine>("smelter", 6f, 12f);
+            idle.Send("cat", "1");
             m.Send("cat", "2");
             Assert.Equal(new[] { 600f, 600f, 0f, 0f }, Enumerable.Range(0, 4).Select(m.CatalystTime));
             m.Send("off", "1");
@@ -65,6 +69,7 @@ namespace FireKeeper.Tests
             m.Send("off", "0");
             Engine.Run(10f);
             Assert.True(m.CatalystTime(0) < 600f && m.CatalystTime(1) == 600f);
+            Assert.Equal(600f, idle.CatalystTime(0));
             Assert.Equal(Settings.BoostMultiplier(2) * 1f, 30f / m.SecPerProduct, 3);
 
             m.Send("cat", "5");
@@ -103,6 +108,17 @@ namespace FireKeeper.Tests
             Engine.Frame(0.02f);
             Grid.OnLeftClick(cores.m_gridPos, InventoryGrid.Modifier.Move);
             Assert.Equal((2, Lang.Get("access_denied")), (m.ActiveCatalysts, Game.Messages.Last()));
+        }
+
+        [Fact]
+        public void J12_RefundGivesItemsAndDropsWhatDoesNotFit()
+        {
+            Game.NewWorld();
+            ZRoutedRpc.instance.Deliver(Server, "FireKeeper_Refund", "SurtlingCore", 3);
+            Assert.Equal(3, World.Player.GetInventory().CountItems("$item_surtlingcore"));
+            World.Give("Stone", 50 * 31);
+            ZRoutedRpc.instance.Deliver(Server, "FireKeeper_Refund", "SurtlingCore", 30);
+            Assert.Equal(30, Game.Dropped.Where(d => d.m_itemData.m_shared.m_name == "$item_surtlingcore").Sum(d => d.m_itemData.m_stack));
         }
 
         [Fact]

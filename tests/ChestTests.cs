@@ -115,7 +115,7 @@ namespace FireKeeper.Tests
             Game.NewWorld();
             var chest = LinkedChest(out _);
             var outputOnly = Game.Place<ChestTracker>("piece_chest_wood", 2.5f, 6f);
-            chest.Container.GetComponent<Container>();
+            Game.Fill(chest, "Wood", 3);
             InventoryGui.instance.Show(chest.Container);
             var player = World.Player.GetInventory();
             var wood = World.Give("Wood", 10);
@@ -133,14 +133,16 @@ namespace FireKeeper.Tests
             gui.m_playerGrid.OnLeftClick(ore.m_gridPos, InventoryGrid.Modifier.Select);
             gui.m_containerGrid.OnLeftClick(new Vector2i(4, 1), InventoryGrid.Modifier.Select);
             Assert.Equal(10, Game.Count(chest, "CopperOre"));
-            gui.m_containerGrid.OnLeftClick(new Vector2i(4, 1), InventoryGrid.Modifier.Select);
             gui.m_containerGrid.OnLeftClick(new Vector2i(0, 0), InventoryGrid.Modifier.Select);
-            Assert.NotNull(chest.Inventory.GetItemAt(0, 0));
+            gui.m_containerGrid.OnLeftClick(new Vector2i(3, 1), InventoryGrid.Modifier.Select);
+            Assert.Equal("Wood", chest.Inventory.GetItemAt(3, 1)?.m_dropPrefab.name);
 
             World.Give("Coal", 5);
             World.Player.EquipItem(World.Give("FireKeeper_RedHammer", 1));
+            Engine.Run(2f);
+            var said = Game.Messages.Count;
             chest.Inventory.MoveAll(player);
-            Assert.Equal((5, 10, 1), (Game.Count(chest, "Coal"), player.CountItems("$item_wood"), player.GetAllItems().Count(i => i.m_equipped)));
+            Assert.Equal((5, 10, 1, said), (Game.Count(chest, "Coal"), player.CountItems("$item_wood"), player.GetAllItems().Count(i => i.m_equipped), Game.Messages.Count));
             outputOnly.Inventory.MoveAll(player);
             Assert.Equal(10, Game.Count(outputOnly, "Wood"));
         }

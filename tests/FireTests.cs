@@ -33,6 +33,7 @@ namespace FireKeeper.Tests
         {
             Game.NewWorld();
             var world = Game.Place<Fireplace>("fire_pit", 0f, 4f, playerBuilt: false);
+            Engine.Frame(0.1f);
             FireKeeperPlugin.ExcludedPrefabs.Value = "fire_pit";
             var excluded = Game.Place<Fireplace>("fire_pit", 3f, 4f);
             Engine.Frame(0.1f);
@@ -79,6 +80,8 @@ namespace FireKeeper.Tests
             var getFuel = AccessTools.MethodDelegate<System.Func<ShieldGenerator, float>>(AccessTools.Method(typeof(ShieldGenerator), "GetFuel"));
             var setFuel = AccessTools.MethodDelegate<System.Action<ShieldGenerator, float>>(AccessTools.Method(typeof(ShieldGenerator), "SetFuel"));
             var shield = Game.Place<ShieldGenerator>("piece_shieldgenerator", 0f, 4f);
+            shield.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 4f);
+            Assert.Equal(10f, getFuel(shield));
             setFuel(shield, 2f);
             Assert.Equal(10f, getFuel(shield));
             Assert.Equal(10f, Fuel(shield));

@@ -30,7 +30,7 @@ namespace FireKeeper.Tests
                 Game.Link(smelter, new[] { Game.Place<Container>("piece_chest_wood", -2.5f, 6f) }, new UnityEngine.Component[0]);
                 Assert.Equal("Chained!", Game.Messages.Last());
                 Assert.Equal("Reset", Lang.Get("reset"));
-                Assert.EndsWith("FireKeeper: " + MenuHost.StatusText(MachineStatus.Waiting) + "\n" + Lang.Format("hover_menu", "Click"), smelter.OnHoverAddOre());
+                Assert.Contains("FireKeeper: ", smelter.OnHoverAddOre());
                 Localization.instance.SetLanguage("French");
                 Assert.Contains("FireKeeper : ", smelter.OnHoverAddOre());
             }

@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using HarmonyLib;
 using StandIns;
 using UnityEngine;
@@ -20,9 +22,19 @@ namespace FireKeeper.Tests
             Assert.True(File.Exists(Path.Combine(Game.ConfigPath, "FireKeeper", "Languages", "French.txt")));
             Assert.Contains("FireKeeper 1.0.0 chargé.", Game.Log);
             Assert.DoesNotContain("Échec du patch", Game.Log);
-            var patchClasses = typeof(FireKeeperPlugin).Assembly.GetTypes().Count(t => t.IsDefined(typeof(HarmonyPatch), false));
-            var owned = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo).Count(p => p.Owners.Contains(FireKeeperPlugin.PluginGuid));
-            Assert.True(owned >= patchClasses, owned + " patched methods for " + patchClasses + " classes");
+            foreach (var type in typeof(FireKeeperPlugin).Assembly.GetTypes().Where(t => t.IsDefined(typeof(HarmonyPatch), false)))
+            {
+                var listed = AccessTools.Method(type, "TargetMethods");
+                var target = HarmonyMethod.Merge(HarmonyMethodExtensions.GetFromType(type));
+                var methods = listed != null ? (IEnumerable<MethodBase>)listed.Invoke(null, null)
+                    : new[] { AccessTools.Method(target.declaringType, target.methodName, target.argumentTypes) };
+                foreach (var method in methods)
+                {
+                    var info = Harmony.GetPatchInfo(method);
+                    var patches = info == null ? Enumerable.Empty<Patch>() : info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers);
+                    Assert.True(patches.Any(p => p.owner == FireKeeperPlugin.PluginGuid && p.PatchMethod.DeclaringType == type), type.Name + " does not patch " + method);
+                }
+            }
         }
     }
 

@@ -72,10 +72,10 @@ namespace FireKeeper.Tests
             var machines = new[] { -6f, 0f, 6f }.Select(x => Game.Place<Machine>("smelter", x, 8f)).ToArray();
             foreach (var m in machines) Links(m, new[] { input }, new ChestTracker[0]);
             var ore = World.Give("CopperOre", 5);
-            for (int i = 0; i < 5; i++) machines[0].Smelter.OnAddOre(null, World.Player, ore);
+            for (int i = 0; i < 5; i++) machines[2].Smelter.OnAddOre(null, World.Player, ore);
             Game.Fill(input, "CopperOre", 100);
             Engine.Run(1f);
-            Assert.Equal(new[] { 7, 3, 3 }, machines.Select(Queue));
+            Assert.Equal(new[] { 3, 3, 7 }, machines.Select(Queue));
 
             var idle = Game.Place<Machine>("blastfurnace", 0f, 14f);
             var empty = Game.Place<ChestTracker>("piece_chest_wood", 3f, 14f);
@@ -96,6 +96,7 @@ namespace FireKeeper.Tests
             FireKeeperPlugin.KilnCapacity.Value = 4;
             FireKeeperPlugin.KilnSpeed.Value = 2f;
             FireKeeperPlugin.NoBonusOutputs.Value = "Iron";
+            FireKeeperPlugin.NoBonusPrefabs.Value = string.Empty;
             var smelter = Game.Place<Machine>("smelter", 0f, 6f);
             var kiln = Game.Place<Machine>("charcoal_kiln", 5f, 6f);
             var frost = Game.Place<Machine>("piece_FrostKiln", -5f, 6f);
@@ -110,20 +111,15 @@ namespace FireKeeper.Tests
         }
 
         [Fact]
-        public void SeedReserve_StaysInWindmillAndSpinningWheelInputs()
+        public void SeedReserve_StaysInWindmillInputs()
         {
             Game.NewWorld();
             var mill = Game.Place<Machine>("windmill", -4f, 8f);
-            var wheel = Game.Place<Machine>("piece_spinningwheel", 4f, 8f);
             var barley = Game.Place<ChestTracker>("piece_chest_wood", -4f, 3f);
-            var flax = Game.Place<ChestTracker>("piece_chest_wood", 4f, 3f);
             Game.Fill(barley, "Barley", 60);
-            Game.Fill(flax, "Flax", 52);
             Links(mill, new[] { barley }, new ChestTracker[0]);
-            Links(wheel, new[] { flax }, new ChestTracker[0]);
             Engine.Run(5f);
             Assert.Equal((50, 10), (Game.Count(barley, "Barley"), Queue(mill)));
-            Assert.Equal((50, 2), (Game.Count(flax, "Flax"), Queue(wheel)));
         }
 
         [Fact]

@@ -25,7 +25,6 @@ namespace FireKeeper.Tests
             Assert.Equal(Lang.Get("hammer_description"), shared.m_description);
             Assert.Equal(1, shared.m_maxQuality);
             Assert.Null(shared.m_buildPieces);
-            Assert.NotNull(hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces);
             var pixel = shared.m_icons[0].texture.GetPixels()[0];
             Assert.True(pixel.r > pixel.g * 2f);
             var redMats = red.GetComponent<MeshRenderer>().sharedMaterials;

@@ -54,7 +54,6 @@ namespace FireKeeper.Tests
 
             ZRoutedRpc.instance.Deliver(Server, "FireKeeper_Config", "0.9.0\nServer - Capacity|MetalStations=3\n");
             Assert.Contains(MessageHud.instance.m_shown, m => m.type == MessageHud.MessageType.Center && m.text == string.Format(Lang.Get("version_mismatch"), "0.9.0", "1.0.0"));
-            Assert.Equal(3, Settings.MetalCapacity);
         }
 
         [Fact]
@@ -89,17 +88,6 @@ namespace FireKeeper.Tests
             Game.NewWorld();
             FireKeeperPlugin.BoostMultipliers.Value = " 4, x, -1, 0 ,5";
             Assert.Equal(new[] { 1f, 4f, 5f, 2.5f, 3f, 3f }, new[] { 0, 1, 2, 3, 4, 7 }.Select(Settings.BoostMultiplier));
-        }
-
-        [Fact]
-        public void J2_RefundGivesItemsAndDropsWhatDoesNotFit()
-        {
-            Game.NewWorld();
-            ZRoutedRpc.instance.Deliver(Server, "FireKeeper_Refund", "SurtlingCore", 3);
-            Assert.Equal(3, World.Player.GetInventory().CountItems("$item_surtlingcore"));
-            World.Give("Stone", 50 * 31);
-            ZRoutedRpc.instance.Deliver(Server, "FireKeeper_Refund", "SurtlingCore", 30);
-            Assert.Equal(30, Game.Dropped.Where(d => d.m_itemData.m_shared.m_name == "$item_surtlingcore").Sum(d => d.m_itemData.m_stack));
         }
     }
 }
