@@ -242,7 +242,7 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// The engine's loop: Awake, Start, Update and coroutines the way Unity runs them.
+    /// The engine's loop: Awake, Start and Update the way Unity runs them.
     /// </summary>
     public static class Engine
     {
