@@ -72,10 +72,10 @@ namespace FireKeeper.Tests
             var machines = new[] { -6f, 0f, 6f }.Select(x => Game.Place<Machine>("smelter", x, 8f)).ToArray();
             foreach (var m in machines) Links(m, new[] { input }, new ChestTracker[0]);
             var ore = World.Give("CopperOre", 5);
-            for (int i = 0; i < 5; i++) machines[2].Smelter.OnAddOre(null, World.Player, ore);
+            for (int i = 0; i < 5; i++) machines[1].Smelter.OnAddOre(null, World.Player, ore);
             Game.Fill(input, "CopperOre", 100);
             Engine.Run(1f);
-            Assert.Equal(new[] { 3, 3, 7 }, machines.Select(Queue));
+            Assert.Equal(new[] { 3, 7, 3 }, machines.Select(Queue));
 
             var idle = Game.Place<Machine>("blastfurnace", 0f, 14f);
             var empty = Game.Place<ChestTracker>("piece_chest_wood", 3f, 14f);
