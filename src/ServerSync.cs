@@ -78,6 +78,9 @@ namespace FireKeeper
         private static void OnConfig(long sender, string payload)
         {
             if (ZNet.instance == null || ZNet.instance.IsServer()) return;   // host: settings already authoritative
+            // Only the server peer's snapshot is authoritative; another client's is ignored.
+            ZNetPeer server = ZNet.instance.GetServerPeer();
+            if (server == null || sender != server.m_uid) return;
             payload = payload ?? string.Empty;
             int sep = payload.IndexOf('\n');
             // With no newline the whole payload is read as the version and the body is empty,

@@ -30,6 +30,8 @@ namespace FireKeeper.Tests
             Game.NewWorld(server: false);
             Assert.Contains(ZRoutedRpc.instance.m_sent, c => c.target == Server && c.method == "FireKeeper_Request");
             var smelter = Game.Place<Smelter>("smelter", 0f, 5f);
+            ZRoutedRpc.instance.Deliver(Client, "FireKeeper_Config", payload);
+            Assert.Equal(2, Settings.MetalCapacity);
             ZRoutedRpc.instance.Deliver(Server, "FireKeeper_Config", payload);
             Engine.Run(1.5f);
             Assert.Equal(50, smelter.m_maxOre);
