@@ -271,7 +271,7 @@ namespace FireKeeper
             {
                 if (Zdo == null) return 0;
                 var n = 0;
-                for (var i = 0; i < 4; i++) if (CatalystTime(i) > 0f) n++;
+                for (var i = 0; i < Slots; i++) if (CatalystTime(i) > 0f) n++;
                 return n;
             }
         }
@@ -283,7 +283,7 @@ namespace FireKeeper
             {
                 if (Zdo == null) return -1;
                 var best = -1; var bestT = float.MaxValue;
-                for (var i = 0; i < 4; i++)
+                for (var i = 0; i < Slots; i++)
                 {
                     var t = CatalystTime(i);
                     if (t > 0f && t < bestT) { bestT = t; best = i; }

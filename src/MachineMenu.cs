@@ -30,7 +30,7 @@ namespace FireKeeper
         /// Filled by BuildBoost in reading order, so slot i sits in column i % 2 and row i / 2.
         /// RefreshBoost updates all four.
         /// </summary>
-        static readonly BoostSlot[] SlotsUi = new BoostSlot[4];
+        static readonly BoostSlot[] SlotsUi = new BoostSlot[Machine.Slots];
 
         // The window is 972x646; three cards CardGap apart.
         const float CardW = 300f, CardGap = 16f, Margin = 20f;
@@ -174,7 +174,7 @@ namespace FireKeeper
             // (297 − 194) / 2 = 51.5, so the slots start at x 51.5 and 157.5, and the rows start
             // at y 62 and 180.
             float x = (In - (88f + 106f)) / 2f;
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Machine.Slots; i++)
             {
                 float dx = x + (i % 2) * 106f;
                 float dy = 62 + (i / 2) * 118f;
@@ -215,7 +215,7 @@ namespace FireKeeper
             MenuHost.Separator(_safeRow, 0, In);
             _safe = MenuHost.SwitchRow(_safeRow, "Safe", 10,
                 Lang.Get("safe_title"),
-                Lang.Format("safe_desc", 2f.ToString("0", CultureInfo.InvariantCulture)),
+                Lang.Format("safe_desc", Machine.SafeExtraSeconds.ToString("0", CultureInfo.InvariantCulture)),
                 on =>
                 {
                     if (!Guard()) { Refresh(); return; }
@@ -465,7 +465,7 @@ namespace FireKeeper
                 ? "×" + Settings.BoostMultiplier(Mathf.Min(live, cap)).ToString("0.#", CultureInfo.InvariantCulture)
                 : string.Empty;
             int running = m.RunningCatalyst;
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Machine.Slots; i++)
                 SlotsUi[i].Set(boostable, i < cap, icon, m.CatalystTime(i),
                     Settings.BoostSeconds, i == running, idle);
 
@@ -488,7 +488,7 @@ namespace FireKeeper
             {
                 // With both rows shown, the safety row drops to y −426 (340 + 86); alone, it sits
                 // at −340.
-                _safeRow.anchoredPosition = new Vector2(0, -(m.HasSmoke ? OptionY + 86 : OptionY));
+                _safeRow.anchoredPosition = new Vector2(0, -(m.HasSmoke ? OptionY + OptionH : OptionY));
                 _safe.SetWithoutNotify(m.Safe, false);
             }
             _smokeRow.gameObject.SetActive(m.HasSmoke);
