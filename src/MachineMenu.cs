@@ -105,7 +105,7 @@ namespace FireKeeper
             _statusDot = UiControls.NewRounded("Dot", win, new Vector2(220, 27), new Vector2(15, 15), Color.gray);
             _status = UiKit.NewText("Status", win, new Vector2(242, 16), new Vector2(320, 36),
                 string.Empty, 22, UiKit.TextColor, TextAlignmentOptions.Left);
-            UiKit.NewButton("Close", win, new Vector2(908, 16), new Vector2(44, 38), "X", Margin)
+            UiKit.NewButton("Close", win, new Vector2(908, 16), new Vector2(44, 38), "X", 20)
                 .onClick.AddListener(() => { UiKit.PlayClick(); MenuHost.Close(true); });
             UiKit.NewImage("HeaderRule", win, new Vector2(Margin, 64), new Vector2(932, 1),
                 new Color(UiKit.GoldDim.r, UiKit.GoldDim.g, UiKit.GoldDim.b, 0.6f));
@@ -170,7 +170,7 @@ namespace FireKeeper
         {
             // Two columns and two rows of 88px slots, centered in the card.
             _mult = UiKit.NewText("Mult", c, new Vector2(131, 10), new Vector2(150, 32), string.Empty,
-                Margin, UiKit.Gold, TextAlignmentOptions.Right, false, UiKit.TitleFont);
+                20, UiKit.Gold, TextAlignmentOptions.Right, false, UiKit.TitleFont);
             // (297 − 194) / 2 = 51.5, so the slots start at x 51.5 and 157.5, and the rows start
             // at y 62 and 180.
             float x = (In - (88f + 106f)) / 2f;
@@ -181,7 +181,7 @@ namespace FireKeeper
                 SlotsUi[i] = BoostSlot.Create(c, new Vector2(dx, dy), 88, i);
             }
             // Placed at y 300, below the second slot row, which ends at 180 + 88 = 268.
-            _boostHint = UiKit.NewText("Hint", c, new Vector2(P, CardW), new Vector2(BarW, 40), string.Empty,
+            _boostHint = UiKit.NewText("Hint", c, new Vector2(P, 300), new Vector2(BarW, 40), string.Empty,
                 13, UiKit.TextDim, TextAlignmentOptions.TopLeft, true);
 
             _smokeRow = UiKit.NewRect("SmokeRow", c, new Vector2(0, OptionY),
