@@ -194,7 +194,7 @@ namespace FireKeeper
             UiKit.NewText("Footer", root, new Vector2(20f, 430f), new Vector2(500f, 24f),
                 Lang.Get("chest_footer_linked"), 14, UiKit.TextDim, TMPro.TextAlignmentOptions.Left, false);
             UiKit.NewText("Credits", root, new Vector2(520f, 430f), new Vector2(200f, 24f),
-                Lang.Format("credits", "1.0.0"), 13, UiKit.GoldDim, TMPro.TextAlignmentOptions.Right, false);
+                Lang.Format("credits", FireKeeperPlugin.PluginVersion), 13, UiKit.GoldDim, TMPro.TextAlignmentOptions.Right, false);
         }
 
         /// <summary>

@@ -16,10 +16,10 @@ using UnityEngine;
 namespace FireKeeper
 {
     /// <summary>
-    /// The id in the attribute repeats PluginGuid, which is also the Harmony id used to apply and
+    /// The id in the attribute is PluginGuid, which is also the Harmony id used to apply and
     /// remove the patches.
     /// </summary>
-    [BepInPlugin("zenbedor.valheim.firekeeper", "FireKeeper", "1.0.0")]
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     public sealed class FireKeeperPlugin : BaseUnityPlugin
     {
         public const string PluginGuid = "zenbedor.valheim.firekeeper";

@@ -127,7 +127,7 @@ namespace FireKeeper
             UiKit.NewText("Footer", win, new Vector2(Margin, 608), new Vector2(W - 2 * Margin - 220, 24),
                 Lang.Get("menu_footer_one"), 14, UiKit.TextDim, TextAlignmentOptions.Left);
             UiKit.NewText("Credits", win, new Vector2(W - Margin - 220, 608), new Vector2(220, 24),
-                Lang.Format("credits", "1.0.0"), 13, UiKit.GoldDim, TextAlignmentOptions.Right);
+                Lang.Format("credits", FireKeeperPlugin.PluginVersion), 13, UiKit.GoldDim, TextAlignmentOptions.Right);
         }
 
         static void BuildProduction(RectTransform c)

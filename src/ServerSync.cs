@@ -72,7 +72,7 @@ namespace FireKeeper
             // The first payload line is the version string and the rest is Settings.Serialize
             // output.
             ZRoutedRpc.instance.InvokeRoutedRPC(sender, RpcConfig,
-                "1.0.0" + "\n" + Settings.Serialize());
+                FireKeeperPlugin.PluginVersion + "\n" + Settings.Serialize());
         }
 
         private static void OnConfig(long sender, string payload)
@@ -93,10 +93,10 @@ namespace FireKeeper
             FireKeeperPlugin.Debug("Réglages serveur reçus (version " + version + ").");
             // The body is applied before this check, so the server's values take effect even on a
             // version mismatch. The player only receives a message.
-            if (version != "1.0.0" && Player.m_localPlayer != null)
+            if (version != FireKeeperPlugin.PluginVersion && Player.m_localPlayer != null)
             {
                 Player.m_localPlayer.Message(MessageHud.MessageType.Center,
-                    string.Format(Lang.Get("version_mismatch"), version, "1.0.0"));
+                    string.Format(Lang.Get("version_mismatch"), version, FireKeeperPlugin.PluginVersion));
             }
         }
     }
