@@ -90,8 +90,8 @@ namespace FireKeeper
             // Nothing is sent when the chest has no custom color or name, or when another machine
             // still links it.
             if ((!hasColor && !hasName) || IsLinked(id, except)) return;
-            if (hasColor) chest.Send("fp_color", "-1");
-            if (hasName) chest.Send("fp_name", string.Empty);
+            if (hasColor) chest.Send(ChestTracker.KeyColor, "-1");
+            if (hasName) chest.Send(ChestTracker.KeyName, string.Empty);
         }
 
         internal static ChestTracker Get(long id)

@@ -77,7 +77,7 @@ namespace FireKeeper
         {
             if (__result && RedHammer.IsRecipe(recipe))
             {
-                if (!__instance.IsMaterialKnown("$item_surtlingcore"))
+                if (!__instance.IsMaterialKnown(RedHammer.UnlockMaterial))
                 {
                     __result = false; // hide the recipe
                 }

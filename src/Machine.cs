@@ -749,7 +749,7 @@ namespace FireKeeper
                     }
                     var refund = want - applied;
                     if (refund > 0 && !string.IsNullOrEmpty(catPrefab) && ZRoutedRpc.instance != null)
-                        ZRoutedRpc.instance.InvokeRoutedRPC(sender, "FireKeeper_Refund", catPrefab, refund);
+                        ZRoutedRpc.instance.InvokeRoutedRPC(sender, ServerSync.RpcRefund, catPrefab, refund);
                     break;
                 }
             }
