@@ -187,9 +187,9 @@ namespace FireKeeper
         {
             if (Time.time < _nextHighlight) return;
             _nextHighlight = Time.time + 0.15f; // Highlight() refreshes the effect's timer, so it is throttled
-            // Prefers the machine, then the chest; casting both to Component lets one GetComponent
-            // call serve either.
-            var target = (Component)(_hoverMachine != null ? (Component)_hoverMachine : _hoverChest);
+            // Prefers the machine, then the chest; seen as a Component, either one serves the
+            // same GetComponent call.
+            var target = _hoverMachine != null ? (Component)_hoverMachine : _hoverChest;
             if (target == null) return;
             var wnt = target.GetComponent<WearNTear>();
             if (wnt != null) wnt.Highlight();

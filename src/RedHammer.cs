@@ -234,10 +234,9 @@ internal static class RedHammer
                 // keep their colour. The edited array is assigned back afterwards to take effect.
                 var copy = new Material(materials[i]);
                 copy.name = materials[i].name + "_firekeeper";
-                var material = copy;
                 // Materials without a _Color property are still cloned but keep their colour.
-                if (material.HasProperty("_Color")) material.color = Red;
-                materials[i] = material;
+                if (copy.HasProperty("_Color")) copy.color = Red;
+                materials[i] = copy;
             }
             renderer.sharedMaterials = materials;
         }

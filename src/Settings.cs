@@ -47,10 +47,7 @@ namespace FireKeeper
             foreach (ConfigDefinition def in plugin.Config.Keys)
                 // Only the server sections are synced to clients.
                 if (def.Section.StartsWith("Server", StringComparison.Ordinal))
-                {
-                    ConfigEntryBase e = plugin.Config[def];
-                    Synced.Add(e);
-                }
+                    Synced.Add(plugin.Config[def]);
 
             // Any local edit, synced or not, bumps Version. The direct call then applies unlimited
             // fire for the starting values.
