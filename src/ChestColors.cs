@@ -102,17 +102,17 @@ namespace FireKeeper
             {
                 Renderer rend = renderers[r];
                 if (rend == null) continue;
-                Material[] base0 = originals[r];
-                if (normal) { rend.sharedMaterials = base0; continue; }
+                Material[] untinted = originals[r];
+                if (normal) { rend.sharedMaterials = untinted; continue; }
 
                 // Built from the captured originals, so going from one preset to another never
                 // tints an already tinted copy.
-                Material[] mats = new Material[base0.Length];
-                for (int m = 0; m < base0.Length; m++)
+                Material[] mats = new Material[untinted.Length];
+                for (int m = 0; m < untinted.Length; m++)
                 {
                     // A wood part takes the colour. Chests without any wood
                     // take it on every part.
-                    mats[m] = (IsWood(base0[m]) || !chest.HasWood) ? GetTinted(base0[m], index) : base0[m];
+                    mats[m] = (IsWood(untinted[m]) || !chest.HasWood) ? GetTinted(untinted[m], index) : untinted[m];
                 }
                 rend.sharedMaterials = mats;
             }

@@ -269,13 +269,13 @@ namespace FireKeeper
             if (_colorLocked != null && _colorLocked.gameObject.activeSelf == linked)
                 _colorLocked.gameObject.SetActive(!linked);
 
-            List<Machine> using0 = MachineManager.MachinesUsing(c.Id);
+            List<Machine> users = MachineManager.MachinesUsing(c.Id);
             Sb.Length = 0;
-            if (using0 != null)
+            if (users != null)
             {
-                for (int i = 0; i < using0.Count; i++)
+                for (int i = 0; i < users.Count; i++)
                 {
-                    Machine m = using0[i];
+                    Machine m = users[i];
                     if (m == null || !m.IsValid) continue;
                     // A machine that lists this chest in Inputs is shown as drawing from it. Any
                     // other machine using it is shown as filling it.

@@ -40,8 +40,8 @@ namespace FireKeeper
         /// <summary>
         /// Width given to rows and separators inside a card.
         /// </summary>
-        const float In = 297f;
-        const float P = 16f;
+        const float InnerW = 297f;
+        const float Pad = 16f;
         /// <summary>
         /// Full length of every meter; SetBar scales the fill against it.
         /// </summary>
@@ -141,24 +141,24 @@ namespace FireKeeper
                     _machine.Send("off", on ? "0" : "1");
                 });
 
-            MenuHost.Separator(c, 140, In);
+            MenuHost.Separator(c, 140, InnerW);
             _cycle = Label(c, "Cycle", 152);
-            _cycleFill = Bar(c, new Vector2(P, 176), UiKit.Gold, out _);
+            _cycleFill = Bar(c, new Vector2(Pad, 176), UiKit.Gold, out _);
 
             // The ingredient bank row shows only when the machine draws one.
-            _inputRow = UiKit.NewRect("InputRow", c, new Vector2(0, 198), new Vector2(In, 46));
+            _inputRow = UiKit.NewRect("InputRow", c, new Vector2(0, 198), new Vector2(InnerW, 46));
             _input = Label(_inputRow, "Input", 0);
-            _inputFill = Bar(_inputRow, new Vector2(P, 24),
+            _inputFill = Bar(_inputRow, new Vector2(Pad, 24),
                 new Color32(0x8F, 0xC7, 0x6A, 0xFF), out _);
-            _fuelRow = UiKit.NewRect("FuelRow", c, new Vector2(0, 248), new Vector2(In, 46));
+            _fuelRow = UiKit.NewRect("FuelRow", c, new Vector2(0, 248), new Vector2(InnerW, 46));
             _fuel = Label(_fuelRow, "Fuel", 0);
-            _fuelFill = Bar(_fuelRow, new Vector2(P, 24),
+            _fuelFill = Bar(_fuelRow, new Vector2(Pad, 24),
                 new Color32(0xE8, 0x8A, 0x3C, 0xFF), out _);
 
-            MenuHost.Separator(c, 306, In);
-            _made = UiKit.NewText("Made", c, new Vector2(P, 318), new Vector2(BarW, 30),
+            MenuHost.Separator(c, 306, InnerW);
+            _made = UiKit.NewText("Made", c, new Vector2(Pad, 318), new Vector2(BarW, 30),
                 string.Empty, 19, UiKit.TextColor, TextAlignmentOptions.Left);
-            UiKit.NewButton("Reset", c, new Vector2(P, 461), new Vector2(BarW, 38), Lang.Get("reset"), 15)
+            UiKit.NewButton("Reset", c, new Vector2(Pad, 461), new Vector2(BarW, 38), Lang.Get("reset"), 15)
                 .onClick.AddListener(() =>
                 {
                     UiKit.PlayClick();
@@ -173,7 +173,7 @@ namespace FireKeeper
                 20, UiKit.Gold, TextAlignmentOptions.Right, false, UiKit.TitleFont);
             // (297 − 194) / 2 = 51.5, so the slots start at x 51.5 and 157.5, and the rows start
             // at y 62 and 180.
-            float x = (In - (88f + 106f)) / 2f;
+            float x = (InnerW - (88f + 106f)) / 2f;
             for (int i = 0; i < Machine.Slots; i++)
             {
                 float dx = x + (i % 2) * 106f;
@@ -181,12 +181,12 @@ namespace FireKeeper
                 SlotsUi[i] = BoostSlot.Create(c, new Vector2(dx, dy), 88, i);
             }
             // Placed at y 300, below the second slot row, which ends at 180 + 88 = 268.
-            _boostHint = UiKit.NewText("Hint", c, new Vector2(P, 300), new Vector2(BarW, 40), string.Empty,
+            _boostHint = UiKit.NewText("Hint", c, new Vector2(Pad, 300), new Vector2(BarW, 40), string.Empty,
                 13, UiKit.TextDim, TextAlignmentOptions.TopLeft, true);
 
             _smokeRow = UiKit.NewRect("SmokeRow", c, new Vector2(0, OptionY),
-                new Vector2(In, OptionH));
-            MenuHost.Separator(_smokeRow, 0, In);
+                new Vector2(InnerW, OptionH));
+            MenuHost.Separator(_smokeRow, 0, InnerW);
             _smoke = MenuHost.SwitchRow(_smokeRow, "Smoke", 10,
                 Lang.Get("smoke_cut"), string.Empty,
                 cut =>
@@ -211,8 +211,8 @@ namespace FireKeeper
             // The safety guard takes the same place as smoke; RefreshSmoke
             // moves it below the smoke row when both show.
             _safeRow = UiKit.NewRect("SafeRow", c, new Vector2(0, OptionY),
-                new Vector2(In, OptionH));
-            MenuHost.Separator(_safeRow, 0, In);
+                new Vector2(InnerW, OptionH));
+            MenuHost.Separator(_safeRow, 0, InnerW);
             _safe = MenuHost.SwitchRow(_safeRow, "Safe", 10,
                 Lang.Get("safe_title"),
                 Lang.Format("safe_desc", Machine.SafeExtraSeconds.ToString("0", CultureInfo.InvariantCulture)),
@@ -225,17 +225,17 @@ namespace FireKeeper
 
         static void BuildLinks(RectTransform c)
         {
-            MenuHost.Heading(c, "AvailableTitle", 58, In, Lang.Get("section_available"));
-            _available = UiKit.NewText("Available", c, new Vector2(P, 86), new Vector2(BarW, 68), string.Empty,
+            MenuHost.Heading(c, "AvailableTitle", 58, InnerW, Lang.Get("section_available"));
+            _available = UiKit.NewText("Available", c, new Vector2(Pad, 86), new Vector2(BarW, 68), string.Empty,
                 16, UiKit.TextColor, TextAlignmentOptions.TopLeft, true);
-            _autonomy = UiKit.NewText("Autonomy", c, new Vector2(P, 158), new Vector2(BarW, 22), string.Empty,
+            _autonomy = UiKit.NewText("Autonomy", c, new Vector2(Pad, 158), new Vector2(BarW, 22), string.Empty,
                 15, UiKit.Gold, TextAlignmentOptions.Left);
-            MenuHost.Separator(c, 190, In);
-            _inputs = UiKit.NewText("Inputs", c, new Vector2(P, 204), new Vector2(BarW, 28), string.Empty,
+            MenuHost.Separator(c, 190, InnerW);
+            _inputs = UiKit.NewText("Inputs", c, new Vector2(Pad, 204), new Vector2(BarW, 28), string.Empty,
                 17, UiKit.TextColor, TextAlignmentOptions.Left);
-            _outputs = UiKit.NewText("Outputs", c, new Vector2(P, 238), new Vector2(BarW, 28), string.Empty,
+            _outputs = UiKit.NewText("Outputs", c, new Vector2(Pad, 238), new Vector2(BarW, 28), string.Empty,
                 17, UiKit.TextColor, TextAlignmentOptions.Left);
-            UiKit.NewButton("Link", c, new Vector2(P, 461), new Vector2(BarW, 38), Lang.Get("btn_link"), 16)
+            UiKit.NewButton("Link", c, new Vector2(Pad, 461), new Vector2(BarW, 38), Lang.Get("btn_link"), 16)
                 .onClick.AddListener(() =>
                 {
                     UiKit.PlayClick();
@@ -266,7 +266,7 @@ namespace FireKeeper
         // of overflowing the bar's width.
         static TextMeshProUGUI Label(Transform parent, string name, float y)
         {
-            TextMeshProUGUI t = UiKit.NewText(name, parent, new Vector2(P, y), new Vector2(BarW, 22),
+            TextMeshProUGUI t = UiKit.NewText(name, parent, new Vector2(Pad, y), new Vector2(BarW, 22),
                 string.Empty, 15, UiKit.TextColor, TextAlignmentOptions.Left);
             // Long names shrink to as small as 11 pt instead of overflowing.
             t.enableAutoSizing = true;
@@ -471,10 +471,10 @@ namespace FireKeeper
 
             // The hint reads the machine's real state.
             bool never = m.Kind == MachineKind.Oven;
-            bool offGo = !never && !Settings.BoostEnabled;
-            _boostHint.color = offGo ? PaleRed : UiKit.TextDim;
+            bool boostOff = !never && !Settings.BoostEnabled;
+            _boostHint.color = boostOff ? PaleRed : UiKit.TextDim;
             _boostHint.text = never ? Lang.Get("boost_never_oven")
-                : offGo ? Lang.Get("boost_disabled")
+                : boostOff ? Lang.Get("boost_disabled")
                 : boostable ? Lang.Format("boost_hint_one", MenuHost.ItemName(cat), Mathf.RoundToInt(Settings.BoostSeconds / 60f))
                 : Lang.Get("boost_none");
         }
