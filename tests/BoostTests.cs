@@ -31,7 +31,7 @@ namespace FireKeeper.Tests
         private static InventoryGrid Grid => InventoryGui.instance.m_playerGrid;
 
         [Fact]
-        public void J12_ShiftClickedCatalystSpeedsTheSmelterUp()
+        public void ShiftClickedCatalystSpeedsTheSmelterUp()
         {
             Game.NewWorld();
             var boosted = Linked(-5f, out var fast);
@@ -111,7 +111,7 @@ namespace FireKeeper.Tests
         }
 
         [Fact]
-        public void J12_RefundGivesItemsAndDropsWhatDoesNotFit()
+        public void RefundGivesItemsAndDropsWhatDoesNotFit()
         {
             Game.NewWorld();
             ZRoutedRpc.instance.Deliver(Server, "FireKeeper_Refund", "SurtlingCore", 3);
@@ -122,7 +122,7 @@ namespace FireKeeper.Tests
         }
 
         [Fact]
-        public void J18_DestroyingAMachineDropsPendingAndUnspentCatalystsAndResetsChests()
+        public void DestroyingAMachineDropsPendingAndUnspentCatalystsAndResetsChests()
         {
             Game.NewWorld();
             FireKeeperPlugin.RecoverMinutes.Value = 9f;

@@ -33,7 +33,7 @@ namespace FireKeeper.Tests
         }
 
         [Fact]
-        public void J14_NameAndColourOfALinkedChest()
+        public void NameAndColourOfALinkedChest()
         {
             Game.NewWorld();
             var chest = LinkedChest(out var smelter);
@@ -110,7 +110,7 @@ namespace FireKeeper.Tests
         }
 
         [Fact]
-        public void J15_InputChestAcceptsOnlyWhatItsMachinesUse()
+        public void InputChestAcceptsOnlyWhatItsMachinesUse()
         {
             Game.NewWorld();
             var chest = LinkedChest(out _);
@@ -148,7 +148,7 @@ namespace FireKeeper.Tests
         }
 
         [Fact]
-        public void J16_TypingMutesThePlayersControls()
+        public void TypingMutesThePlayersControls()
         {
             Game.NewWorld();
             var takeInput = AccessTools.MethodDelegate<System.Func<Player, bool>>(AccessTools.Method(typeof(Player), "TakeInput"));

@@ -14,7 +14,7 @@ namespace FireKeeper.Tests
         private static bool Managed(Fireplace fire) => fire.m_infiniteFuel && fire.m_canTurnOff && fire.m_disableCoverCheck;
 
         [Fact]
-        public void J4_PlayerFireplaceBurnsForeverAndIsNeverWet()
+        public void PlayerFireplaceBurnsForeverAndIsNeverWet()
         {
             Game.NewWorld();
             var fire = Game.Place<Fireplace>("fire_pit", 0f, 4f);
@@ -56,7 +56,7 @@ namespace FireKeeper.Tests
         }
 
         [Fact]
-        public void J5_SmokeSwitchFollowsLightSmokeAtOnce()
+        public void SmokeSwitchFollowsLightSmokeAtOnce()
         {
             Game.NewWorld();
             var fire = Game.Place<Fireplace>("fire_pit", 0f, 4f);
@@ -74,7 +74,7 @@ namespace FireKeeper.Tests
         }
 
         [Fact]
-        public void J6_ShieldGeneratorFuelStaysFullUnlessExcluded()
+        public void ShieldGeneratorFuelStaysFullUnlessExcluded()
         {
             Game.NewWorld();
             var getFuel = AccessTools.MethodDelegate<System.Func<ShieldGenerator, float>>(AccessTools.Method(typeof(ShieldGenerator), "GetFuel"));
@@ -96,7 +96,7 @@ namespace FireKeeper.Tests
         }
 
         [Fact]
-        public void J7_WindmillPowerNeverFallsUnderTheFloor()
+        public void WindmillPowerNeverFallsUnderTheFloor()
         {
             Game.NewWorld();
             var mill = Game.Place<Windmill>("windmill", 0f, 6f);

@@ -17,7 +17,7 @@ namespace FireKeeper.Tests
         }
 
         [Fact]
-        public void J3_PlayerEditWinsKeyByKeyAndShowsInMessages()
+        public void PlayerEditWinsKeyByKeyAndShowsInMessages()
         {
             Game.NewWorld();
             try

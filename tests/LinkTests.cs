@@ -12,7 +12,7 @@ namespace FireKeeper.Tests
         private static LineRenderer[] Lines => Object.FindObjectsOfType<LineRenderer>();
 
         [Fact]
-        public void J9_LinkingWithTheHammerSavesInputsAndOutputs()
+        public void LinkingWithTheHammerSavesInputsAndOutputs()
         {
             Game.NewWorld();
             var machine = Game.Place<Machine>("smelter", 0f, 6f);
@@ -123,7 +123,7 @@ namespace FireKeeper.Tests
         }
 
         [Fact]
-        public void J19_HoverTextsEndWithTheStatusAndClickHint()
+        public void HoverTextsEndWithTheStatusAndClickHint()
         {
             Game.NewWorld();
             var smelter = Game.Place<Smelter>("smelter", 0f, 6f);

@@ -12,7 +12,7 @@ namespace FireKeeper.Tests
     public class LoadTests
     {
         [Fact]
-        public void J1_LoadWritesSettingsAndLanguagesAndAppliesEveryPatch()
+        public void LoadWritesSettingsAndLanguagesAndAppliesEveryPatch()
         {
             Game.NewWorld();
             var cfg = File.ReadAllText(Path.Combine(Game.ConfigPath, "zenbedor.valheim.firekeeper.cfg"));
@@ -42,7 +42,7 @@ namespace FireKeeper.Tests
     public class UnloadTests
     {
         [Fact]
-        public void J1_OnDestroyEndsLinkingAndRemovesPatches()
+        public void OnDestroyEndsLinkingAndRemovesPatches()
         {
             Game.NewWorld();
             var smelter = Game.Place<Machine>("smelter", 0f, 5f);

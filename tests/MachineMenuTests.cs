@@ -16,7 +16,7 @@ namespace FireKeeper.Tests
         }
 
         [Fact]
-        public void J13_MenuShowsTheLinkedSmelterAndItsPowerSwitch()
+        public void MenuShowsTheLinkedSmelterAndItsPowerSwitch()
         {
             Game.NewWorld();
             var m = Game.Place<Machine>("smelter", 0f, 6f);

@@ -19,7 +19,7 @@ namespace FireKeeper.Tests
         }
 
         [Fact]
-        public void J17_OvenCooksFromInputChestIntoOutputChest()
+        public void OvenCooksFromInputChestIntoOutputChest()
         {
             Game.NewWorld();
             var oven = LinkedOven(out var input, out var output);

@@ -13,7 +13,7 @@ namespace FireKeeper.Tests
         private static int Queue(Machine m) => m.QueueSize;
 
         [Fact]
-        public void J10_LinkedSmelterRunsFromChestToChest()
+        public void LinkedSmelterRunsFromChestToChest()
         {
             Game.NewWorld();
             var smelter = Game.Place<Machine>("smelter", 0f, 6f);
@@ -136,7 +136,7 @@ namespace FireKeeper.Tests
         }
 
         [Fact]
-        public void J11_SmelterTakesOnlyItsOwnOreAndFuel()
+        public void SmelterTakesOnlyItsOwnOreAndFuel()
         {
             Game.NewWorld();
             var smelter = Game.Place<Smelter>("smelter", 0f, 6f);

@@ -12,7 +12,7 @@ namespace FireKeeper.Tests
         private static int Amount(Recipe recipe, string item) => recipe.m_resources.Single(r => r.m_resItem.name == item).m_amount;
 
         [Fact]
-        public void J8_RedHammerIsRegisteredInObjectDBAndSceneAndSwallowsAttacks()
+        public void RedHammerIsRegisteredInObjectDBAndSceneAndSwallowsAttacks()
         {
             Game.NewWorld();
             var db = ObjectDB.instance;

@@ -20,7 +20,7 @@ namespace FireKeeper.Tests
         }
 
         [Fact]
-        public void J2_ServerValuesReachTheClientAndOverrideWhileConnected()
+        public void ServerValuesReachTheClientAndOverrideWhileConnected()
         {
             var payload = ServerPayload(5);
             Assert.StartsWith("1.0.0\n", payload);
@@ -44,7 +44,7 @@ namespace FireKeeper.Tests
         }
 
         [Fact]
-        public void J2_NoAnswerWarnsOnceAndOtherVersionShowsBoth()
+        public void NoAnswerWarnsOnceAndOtherVersionShowsBoth()
         {
             Game.NewWorld(server: false);
             var before = Game.Log.Length;
@@ -59,7 +59,7 @@ namespace FireKeeper.Tests
         }
 
         [Fact]
-        public void J2_RunTimeChangeTakesEffectAtOnce()
+        public void RunTimeChangeTakesEffectAtOnce()
         {
             Game.NewWorld();
             var smelter = Game.Place<Smelter>("smelter", 0f, 5f);
